@@ -78,10 +78,12 @@ public static class Stub
 
     public static string Post(string path) => Http.PostAsync(Test + path, null).Result.Content.ReadAsStringAsync().Result;
 
+    public static Task<string> CodeAsync(string captchaId) => Http.GetStringAsync(Test + "/stub/captcha/" + captchaId);
+
     public static async Task<(string Id, string Code)> CaptchaAsync(CentralClient api)
     {
         var captcha = await api.CaptchaAsync();
-        return (captcha.Id, await Http.GetStringAsync(Test + "/stub/captcha/" + captcha.Id));
+        return (captcha.Id, await CodeAsync(captcha.Id));
     }
 
     /// <summary>A session in a fresh data folder, signed up as a new account (with the free trial when asked).</summary>

@@ -191,7 +191,10 @@ public class Card : Panel
 
     protected override void OnPaintBackground(PaintEventArgs e)
     {
-        e.Graphics.Clear(Parent?.BackColor ?? Theme.Bg);
+        // The corners take the colour of the first ancestor that has one of its own.
+        var under = Parent;
+        while (under != null && under.BackColor.A < 255) under = under.Parent;
+        e.Graphics.Clear(under?.BackColor ?? Theme.Bg);
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         using var path = Theme.Round(new Rectangle(0, 0, Width - 1, Height - 1), Radius);
         using var fill = new SolidBrush(BackColor);
