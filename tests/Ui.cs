@@ -59,14 +59,18 @@ public static class Ui
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 
-    public static T Get<T>(object target, string field) =>
-        (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
+    private static FieldInfo Field(Type? type, string name) =>
+        type!.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic) ?? Field(type.BaseType, name);
 
-    public static void Set(object target, string field, object value) =>
-        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(target, value);
+    public static T Get<T>(object target, string field) => (T)Field(target.GetType(), field).GetValue(target)!;
 
+    public static void Set(object target, string field, object value) => Field(target.GetType(), field).SetValue(target, value);
+
+    /// <summary>Calls a private method; a void one counts as done at once.</summary>
     public static Task Call(object target, string method, params object[] args) =>
-        (Task)target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, args)!;
+        target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, args) as Task ?? Task.CompletedTask;
+
+    public static string Toast(Form form) => Get<Label>(form, "_toast").Text;
 }
 
 /// <summary>The stand-in server that `run.sh test` starts, and fresh accounts on it.</summary>

@@ -53,6 +53,8 @@ public static class VlessClient
         timeout.CancelAfter(TimeSpan.FromSeconds(12));
 
         var tcp = new TcpClient { NoDelay = true };
+        // Mono's SslStream ignores the token on reads: closing the socket ends a read that never returns.
+        using var abort = timeout.Token.Register(tcp.Dispose);
         try
         {
             await tcp.ConnectAsync(server.Host, server.Port, timeout.Token);
@@ -93,6 +95,11 @@ public static class VlessClient
                 await ReadExactAsync(ssl, addons, timeout.Token);
             }
             return ssl;
+        }
+        catch when (timeout.IsCancellationRequested && !ct.IsCancellationRequested)
+        {
+            tcp.Dispose();
+            throw new TimeoutException(I18n.T("err_timeout"));
         }
         catch
         {

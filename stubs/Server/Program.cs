@@ -35,7 +35,8 @@ Identity.Map(identity, store);
 
 var nodes = opts["node-ports"].Split(',').Select(p => Node.RunAsync(int.Parse(p), nodeCert, store));
 Console.WriteLine($"stub: central https://127.0.0.1:{opts["central-port"]}, identity {issuer}, nodes {opts["node-ports"]}");
-await Task.WhenAll([central.RunAsync(), identity.RunAsync(), .. nodes]);
+// Any part that stops (a port taken, say) ends the whole stand-in.
+await await Task.WhenAny([central.RunAsync(), identity.RunAsync(), .. nodes]);
 
 static WebApplication App(Action<WebApplicationBuilder> configure)
 {
