@@ -35,13 +35,32 @@ public static class Ui
         return context!;
     }
 
+    /// <summary>Keeps the text of each modal dialog (a message box, or the text boxes of another form), then answers it.</summary>
     private static void AnswerDialogs()
     {
-        foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+        foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
         {
-            var text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form) as string;
-            lock (Dialogs) Dialogs.Add(text ?? form.Text);
+            var text = form.GetType().Name == "MessageBoxForm"
+                ? (string)form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)
+                : string.Join("\n", Descendants(form).OfType<TextBox>().Select(b => b.Text));
+            lock (Dialogs) Dialogs.Add(text);
             form.DialogResult = Answer;
+        }
+    }
+
+    private static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(x => Descendants(x).Prepend(x));
+
+    /// <summary>What a user's click on the control does.</summary>
+    public static void Click(Control control) =>
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [EventArgs.Empty]);
+
+    public static List<string> TakeDialogs()
+    {
+        lock (Dialogs)
+        {
+            var seen = Dialogs.ToList();
+            Dialogs.Clear();
+            return seen;
         }
     }
 
@@ -103,11 +122,11 @@ public static class Stub
         return session;
     }
 
-    public static async Task<Session> UnifiedAsync()
+    public static async Task<Session> UnifiedAsync(string name = "demo@uc", string password = "demo123")
     {
         var session = NewSession();
         var (id, code) = await CaptchaAsync(session.Api);
-        var (ok, error) = await session.UcLoginAsync("demo@uc", "demo123", id, code);
+        var (ok, error) = await session.UcLoginAsync(name, password, id, code);
         Assert.True(ok, error);
         return session;
     }

@@ -316,9 +316,8 @@ public sealed class TopupForm : BaseForm
                 return;
             }
             if (string.IsNullOrEmpty(link)) { ShowToast(I18n.T("order_failed", "no pay url")); return; }
-            try { Process.Start(new ProcessStartInfo(link) { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo(link) { UseShellExecute = true }); Hint(I18n.T("topup_open_hint")); }
             catch { Hint(I18n.T("open_browser_failed", link)); }
-            Hint(I18n.T("topup_open_hint"));
             _refresh.Visible = true;
         }
         catch (Exception ex) { ShowToast(I18n.T("order_failed", ex.Message)); }

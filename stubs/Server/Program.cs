@@ -2,7 +2,7 @@
 // (https, at CentralClient.Port), the identity service (plain http) and two VLESS-over-TLS
 // nodes, all on loopback. Settings (defaults in README):
 //   --central-port 9443 --identity-port 9480 --node-ports 9501,9502 --captcha off
-//   --channels creem,alipay,wechat,paypal,usdt --uc-user demo@uc:demo123 --data <dir for the certificates>
+//   --channels creem,alipay,wechat,paypal,usdt --uc-user demo@uc:demo123[,name:password…] --data <dir for the certificates>
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -17,8 +17,8 @@ var opts = new Dictionary<string, string>
 for (var i = 0; i + 1 < args.Length; i += 2) opts[args[i].TrimStart('-')] = args[i + 1];
 
 var store = new Store();
-var ucUser = opts["uc-user"].Split(':', 2);
-store.Accounts[ucUser[0]] = new Account { Name = ucUser[0], Password = ucUser[1], Unified = true };
+foreach (var ucUser in opts["uc-user"].Split(',').Select(u => u.Split(':', 2)))
+    store.Accounts[ucUser[0]] = new Account { Name = ucUser[0], Password = ucUser[1], Unified = true };
 
 Directory.CreateDirectory(opts["data"]);
 var centralCert = Certificate(Path.Combine(opts["data"], "central.pfx"), "central-server.example");
