@@ -155,7 +155,7 @@ public static class Central
                 "usdt" => Results.Json(new
                 {
                     order_no = topup.No, amount_cents = cents, channel,
-                    pay_params = new { address = "TStandInUsdtDepositAddress0000001", amount = ((cents + Random.Shared.Next(1, 100) / 100.0) / 100.0).ToString("0.0000") },
+                    pay_params = new { address = "TStandInUsdtDepositAddress0000001", amount = ((cents + Random.Shared.Next(1, 100)) / 100.0).ToString("0.00") },
                 }),
                 _ => Results.Json(new { order_no = topup.No, amount_cents = cents, channel, pay_url = page }),
             };
