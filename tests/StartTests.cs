@@ -28,3 +28,57 @@ public class StartTests
         Theme.SetMode("light");
     });
 }
+
+public class MenuTests
+{
+    /// <summary>The context menu that MainForm has just opened.</summary>
+    private static ContextMenuStrip OpenMenu()
+    {
+        var all = (System.Collections.IEnumerable)typeof(ToolStripManager)
+            .GetField("toolstrips", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.GetValue(null)!;
+        return all.Cast<WeakReference>().Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);
+    }
+
+    [Fact]
+    public void LanguageAndThemeMenus_ChangeTheWindow_AndHoldAfterRestart() => Ui.Run(async () =>
+    {
+        var session = Stub.NewSession();
+        session.Settings.Save();
+        using (var main = new MainForm(Program.Start()))
+        {
+            main.Show();
+            var footer = main.Controls[0].Controls.OfType<PillButton>().ToList();
+            Ui.Click(footer[3]);
+            OpenMenu().Items.Cast<ToolStripItem>().Single(i => i.Text == "Русский").PerformClick();
+            Ui.Click(main.Controls[0].Controls.OfType<PillButton>().ToList()[4]);
+            OpenMenu().Items.Cast<ToolStripItem>().Single(i => i.Text == I18n.T("theme_dark")).PerformClick();
+            Assert.Equal(I18n.T("disconnected"), Ui.Get<Label>(main, "_status").Text);
+            Assert.Equal("Отключено", Ui.Get<Label>(main, "_status").Text);
+            main.ForceClose();
+        }
+        I18n.Set("en");
+        Theme.SetMode("light");
+
+        using var restarted = new MainForm(Program.Start());
+        Assert.Equal("ru", I18n.Lang);
+        Assert.True(Theme.IsDark);
+        Assert.Equal(Theme.Bg, restarted.BackColor);
+        I18n.Set("en");
+        Theme.SetMode("light");
+        await Task.CompletedTask;
+    });
+
+    [Fact]
+    public void Tray_TooltipFollowsConnection_ExitClosesTheProgram() => Ui.Run(async () =>
+    {
+        var session = Stub.NewSession();
+        var main = new MainForm(session);
+        main.Show();
+        using var tray = Program.CreateTray(session, main);
+        Assert.Equal(I18n.T("tray_hint_idle"), tray.Text);
+        tray.ContextMenuStrip!.Items[2].PerformClick();
+        Assert.True(main.IsDisposed || !main.Visible);
+        Assert.False(tray.Visible);
+        await Task.CompletedTask;
+    });
+}

@@ -27,7 +27,8 @@ public static class Ui
             answering.Tick += (_, _) => AnswerDialogs();
             answering.Start();
             ready.Set();
-            Application.Run();
+            // The tray's exit ends the loop, as it ends the program; the tests go on in a new one.
+            while (true) Application.Run();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
