@@ -34,7 +34,7 @@ start_stub() {
 case "${1:-}" in
   test)
     setup
-    start_stub --captcha on --channels creem,alipay,wechat,usdt --uc-user demo@uc:demo123,buyer@uc:buyer123
+    start_stub --data "$(mktemp -d)" --captcha on --channels creem,alipay,wechat,usdt --uc-user demo@uc:demo123,buyer@uc:buyer123
     # Settings, secrets and Mono's registry go to a temporary HOME, never the user's.
     export DOTNET_CLI_HOME="$HOME" NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages}"
     HOME=$(mktemp -d) MONO_IOMAP=all xvfb-run -a dotnet test VaLink.slnx --no-build -nologo

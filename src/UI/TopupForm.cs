@@ -415,5 +415,5 @@ public sealed class TopupForm : BaseForm
         form.ShowDialog(this);
     }
 
-    private void Hint(string text) { _hint.Text = text; _hint.Visible = true; }
+    private void Hint(string text) { _hint.Text = text; _hint.Visible = true; Relayout(); }
 }

@@ -104,6 +104,7 @@ public static class Widgets
     public static Label Text(string text, float size, Color color, bool bold = false) => new()
     {
         AutoSize = true,
+        UseMnemonic = false,
         Text = text,
         Font = new Font(bold ? "Segoe UI Semibold" : "Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular),
         ForeColor = color,

@@ -107,6 +107,7 @@ public static class Central
             if (plan.Trial && a.TrialUsed) return Error("The free trial has already been used");
             var order = store.Orders[store.Orders.Count + 1] = new Order { Id = store.Orders.Count + 1, Owner = a, Plan = plan };
             if (plan.Trial) store.Activate(order);
+            Console.WriteLine($"stub: order {order.Id} of {a.Name} for {plan.NameEn}, {order.Status}");
             return Results.Json(new { order = order.Json });
         }));
         app.MapPost("/api/v1/orders/{id:long}/pay", Authed((a, b, ctx) =>
@@ -147,6 +148,7 @@ public static class Central
             if (cents < 100) return Error("Minimum top-up is $1");
             var topup = new Topup { No = "T" + Store.NewId(6), Owner = a, AmountCents = cents };
             store.Topups[topup.No] = topup;
+            Console.WriteLine($"stub: top-up {topup.No} of {a.Name}, {cents} cents by {channel}, unpaid");
             var page = $"{o.Issuer}/pay/{topup.No}";
             return channel switch
             {

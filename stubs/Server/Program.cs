@@ -16,11 +16,13 @@ var opts = new Dictionary<string, string>
 };
 for (var i = 0; i + 1 < args.Length; i += 2) opts[args[i].TrimStart('-')] = args[i + 1];
 
-var store = new Store();
-foreach (var ucUser in opts["uc-user"].Split(',').Select(u => u.Split(':', 2)))
-    store.Accounts[ucUser[0]] = new Account { Name = ucUser[0], Password = ucUser[1], Unified = true };
-
 Directory.CreateDirectory(opts["data"]);
+var store = new Store();
+var statePath = Path.Combine(opts["data"], "state.json");
+store.Load(statePath);
+foreach (var ucUser in opts["uc-user"].Split(',').Select(u => u.Split(':', 2)))
+    store.Accounts.TryAdd(ucUser[0], new Account { Name = ucUser[0], Password = ucUser[1], Unified = true });
+
 var centralCert = Certificate(Path.Combine(opts["data"], "central.pfx"), "central-server.example");
 var nodeCert = Certificate(Path.Combine(opts["data"], "node.pfx"), "node.example");
 var issuer = $"http://127.0.0.1:{opts["identity-port"]}";
@@ -34,6 +36,7 @@ var identity = App(b => b.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopb
 Identity.Map(identity, store);
 
 var nodes = opts["node-ports"].Split(',').Select(p => Node.RunAsync(int.Parse(p), nodeCert, store));
+central.Lifetime.ApplicationStopping.Register(() => store.Save(statePath));
 Console.WriteLine($"stub: central https://127.0.0.1:{opts["central-port"]}, identity {issuer}, nodes {opts["node-ports"]}");
 // Any part that stops (a port taken, say) ends the whole stand-in.
 await await Task.WhenAny([central.RunAsync(), identity.RunAsync(), .. nodes]);

@@ -1,6 +1,9 @@
 // Stand-in state of the central server and the identity service: accounts, tokens, captchas,
-// plans, orders, wallet top-ups and one-time sign-in codes, held in memory.
+// plans, orders, wallet top-ups and one-time sign-in codes, held in memory. Accounts and
+// sign-in tokens are kept in the data folder between runs, as a real server keeps them.
 using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace StubServer;
 
@@ -8,7 +11,7 @@ public sealed class Account
 {
     public required string Name { get; init; }
     public required string Password { get; set; }
-    public string Uuid { get; } = Guid.NewGuid().ToString();
+    public string Uuid { get; init; } = Guid.NewGuid().ToString();
     public bool Unified { get; init; }
     public long ExpiresAt { get; set; }
     public long TrafficLimit { get; set; }
@@ -16,14 +19,18 @@ public sealed class Account
     public bool TrialUsed { get; set; }
     public long BalanceCents { get; set; }
 
+    [JsonIgnore]
     public string Reason =>
         ExpiresAt == 0 ? "No active plan"
         : ExpiresAt <= DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? "Plan expired"
         : TrafficLimit > 0 && Interlocked.Read(ref TrafficUsed) >= TrafficLimit ? "Traffic used up"
         : "";
 
-    public bool Allowed => Reason.Length == 0;
+    [JsonIgnore] public bool Allowed => Reason.Length == 0;
 
+    public long Used { get => Interlocked.Read(ref TrafficUsed); set => TrafficUsed = value; }
+
+    [JsonIgnore]
     public object Json => new
     {
         username = Name, uuid = Uuid, expires_at = ExpiresAt, traffic_limit = TrafficLimit,
@@ -73,6 +80,22 @@ public sealed class Store
     ];
 
     public static string NewId(int bytes = 16) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
+
+    private sealed record Saved(List<Account> Accounts, Dictionary<string, string> Tokens);
+
+    public void Save(string path)
+    {
+        lock (this)
+            File.WriteAllText(path, JsonSerializer.Serialize(new Saved([.. Accounts.Values], Tokens.ToDictionary(t => t.Key, t => t.Value.Name))));
+    }
+
+    public void Load(string path)
+    {
+        if (!File.Exists(path)) return;
+        var saved = JsonSerializer.Deserialize<Saved>(File.ReadAllText(path))!;
+        foreach (var a in saved.Accounts) Accounts[a.Name] = a;
+        foreach (var (token, name) in saved.Tokens) Tokens[token] = Accounts[name];
+    }
 
     public string Login(Account account)
     {
