@@ -15,8 +15,11 @@ public class StartTests
         session.Settings.Language = "ru";
         session.Settings.Theme = "dark";
         session.Settings.Save();
+        // A connection that a crash left on: the proxy still points at a dead loopback listener.
+        SystemProxy.Enable("127.0.0.1:9");
 
         var started = Program.Start();
+        Assert.False(SystemProxy.IsOn);
         using var main = new MainForm(started);
 
         Assert.Equal("ru", I18n.Lang);

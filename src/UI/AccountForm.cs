@@ -49,6 +49,7 @@ public sealed class AccountForm : BaseForm
         _uuid.Click += (_, _) => CopyUuid();
         var uuidHint = Widgets.Text(I18n.T("uuid_copy_hint"), 7.5f, Theme.Sub);
         uuidHint.Location = new Point(16, 162);
+        uuidHint.MaximumSize = new Size(332, 0);
         card.Controls.AddRange([signedIn, _name, _state, _expiry, _traffic, _uuid, uuidHint]);
         Controls.Add(card);
 
