@@ -25,8 +25,8 @@ public class StartTests
         Assert.Equal("ru", I18n.Lang);
         Assert.Equal(I18n.T("disconnected"), Ui.Get<Label>(main, "_status").Text);
         Assert.NotEqual("Disconnected", Ui.Get<Label>(main, "_status").Text);
-        Assert.True(Theme.IsDark);
         Assert.Equal(Theme.Bg, main.BackColor);
+        Assert.True(Theme.Bg.GetBrightness() < 0.2);
         I18n.Set("en");
         Theme.SetMode("light");
     });
@@ -64,8 +64,8 @@ public class MenuTests
 
         using var restarted = new MainForm(Program.Start());
         Assert.Equal("ru", I18n.Lang);
-        Assert.True(Theme.IsDark);
         Assert.Equal(Theme.Bg, restarted.BackColor);
+        Assert.True(Theme.Bg.GetBrightness() < 0.2);
         I18n.Set("en");
         Theme.SetMode("light");
         await Task.CompletedTask;

@@ -181,7 +181,7 @@ public static class Widgets
 /// <summary>A rounded panel in the card colour.</summary>
 public class Card : Panel
 {
-    public int Radius { get; set; } = 14;
+    private const int Radius = 14;
 
     public Card()
     {
