@@ -16,15 +16,7 @@ internal static class Program
         var main = new MainForm(session);
         using var tray = CreateTray(session, main);
         if (session.Settings.AutoLogin && session.IsLoggedIn)
-            main.Shown += async (_, _) =>
-            {
-                try
-                {
-                    await session.RefreshMeAsync();
-                    await session.SyncSubscriptionAsync();
-                }
-                catch { /* the main window shows what loaded */ }
-            };
+            main.Shown += async (_, _) => await main.AfterLoginAsync();
         Application.Run(main);
     }
 

@@ -564,7 +564,7 @@ public sealed class MainForm : BaseForm
         _ = AfterLoginAsync();
     }
 
-    private async Task AfterLoginAsync()
+    internal async Task AfterLoginAsync()
     {
         try
         {
