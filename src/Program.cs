@@ -56,6 +56,13 @@ internal static class Program
         tray.DoubleClick += (_, _) => ShowMain();
         void Hint() => tray.Text = I18n.T(session.Vpn.IsConnected ? "tray_hint_connected" : "tray_hint_idle");
         Hint();
+        I18n.Changed += () =>
+        {
+            menu.Items[0].Text = I18n.T("show_window");
+            menu.Items[1].Text = I18n.T("login");
+            menu.Items[2].Text = I18n.T("exit");
+            Hint();
+        };
         session.Changed += () =>
         {
             if (main.IsDisposed) return;

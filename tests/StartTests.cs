@@ -72,16 +72,28 @@ public class MenuTests
     });
 
     [Fact]
-    public void Tray_TooltipFollowsConnection_ExitClosesTheProgram() => Ui.Run(async () =>
+    public void Tray_FollowsLanguageAndConnection_ExitClosesTheProgram() => Ui.Run(async () =>
     {
-        var session = Stub.NewSession();
+        var session = await Stub.NewAccountAsync(trial: true);
+        await session.SyncSubscriptionAsync();
         var main = new MainForm(session);
         main.Show();
         using var tray = Program.CreateTray(session, main);
         Assert.Equal(I18n.T("tray_hint_idle"), tray.Text);
-        tray.ContextMenuStrip!.Items[2].PerformClick();
+        Ui.Click(main.Controls[0].Controls.OfType<PillButton>().ToList()[3]);
+        OpenMenu().Items.Cast<ToolStripItem>().Single(i => i.Text == "Español").PerformClick();
+        var items = tray.ContextMenuStrip!.Items;
+        Assert.Equal(["Mostrar ventana principal", "Iniciar sesión", "Salir"], items.Cast<ToolStripItem>().Select(i => i.Text));
+        Assert.Equal("VaLink · Desconectado", tray.Text);
+
+        await Ui.Call(main, "ToggleAsync");
+        Assert.True(session.Vpn.IsConnected, session.Vpn.LastError);
+        await Task.Delay(200);
+        Assert.Equal("VaLink · Conectado", tray.Text);
+        items[2].PerformClick();
+        Assert.False(session.Vpn.IsConnected);
         Assert.True(main.IsDisposed || !main.Visible);
         Assert.False(tray.Visible);
-        await Task.CompletedTask;
+        I18n.Set("en");
     });
 }
