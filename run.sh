@@ -11,6 +11,7 @@ setup() {
   command -v xvfb-run >/dev/null || need+=(xvfb xauth)
   command -v gcc >/dev/null || need+=(gcc)
   command -v curl >/dev/null || need+=(curl)
+  command -v openssl >/dev/null || need+=(openssl)
   if [ ${#need[@]} -gt 0 ]; then
     apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
   fi
@@ -19,16 +20,27 @@ setup() {
   dotnet build -v q -nologo VaLink.slnx >/dev/null || dotnet build -v q -nologo VaLink.slnx
 }
 
-stub_pid=""
+stub_pid="" trusted=""
 start_stub() {
+  local data="$root/stubs/data" arg prev=""
+  for arg in "$@"; do [ "$prev" = --data ] && data=$arg; prev=$arg; done
   dotnet stubs/Server/bin/Debug/net10.0/StubServer.dll --data "$root/stubs/data" "$@" > "${TMPDIR:-/tmp}/valink-stub.log" 2>&1 &
   stub_pid=$!
-  trap 'kill $stub_pid 2>/dev/null || true' EXIT
+  trap 'kill $stub_pid 2>/dev/null || true; rm -f "$trusted"' EXIT
   for _ in $(seq 1 100); do
-    curl -s -o /dev/null http://127.0.0.1:9480/payments.html && return 0
+    if curl -s -o /dev/null http://127.0.0.1:9480/payments.html; then trust "$data/central.crt"; return 0; fi
     sleep 0.2
   done
   echo "stand-in server did not start:"; cat "${TMPDIR:-/tmp}/valink-stub.log"; exit 1
+}
+
+# While the stand-in runs, the system trusts its central certificate as it would a real server's:
+# Mono's TLS looks up trusted roots in its machine store, by the file name <subject hash>.0.
+trust() {
+  local store=/usr/share/.mono/new-certs/Trust
+  mkdir -p "$store"
+  trusted="$store/$(openssl x509 -inform der -in "$1" -subject_hash -noout).0"
+  openssl x509 -inform der -in "$1" -out "$trusted"
 }
 
 case "${1:-}" in

@@ -1,3 +1,4 @@
+using System.Globalization;
 using VaLink.Core;
 using VaLink.UI;
 
@@ -96,6 +97,8 @@ public class AccountTests
         await Ui.Call(form, "LoadAsync");
         var radios = Ui.Get<Panel>(form, "_channelPanel").Controls.OfType<RadioButton>().Select(r => r.Text);
         Assert.Equal([I18n.T("pay_creem"), I18n.T("pay_alipay"), I18n.T("pay_wechat"), I18n.T("pay_usdt")], radios);
+        // Six card brands and the icons of three channels that are on (PayPal is off), built once.
+        Assert.Equal(9, Ui.Get<Panel>(form, "_brandPanel").Controls.Count);
         var before = (await session.Api.WalletBalanceAsync(session.Settings.Token)).BalanceCents;
         Assert.Equal($"${before / 100.0:0.00}", Text(form, "_balance"));
 
@@ -105,7 +108,11 @@ public class AccountTests
         Assert.Equal(I18n.T("topup_min_amount"), Ui.Toast(form));
         Assert.Equal("", Ui.Get<string>(form, "_pendingOrderNo"));
 
+        // Typed as the placeholder's example shows it, by a user whose culture writes a decimal comma.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         amount.Text = "12.5";
+        CultureInfo.CurrentCulture = culture;
         await Ui.Call(form, "CreateTopupAsync");
         var orderNo = Ui.Get<string>(form, "_pendingOrderNo");
         Assert.Contains("/pay/" + orderNo, Text(form, "_hint"));
@@ -115,6 +122,8 @@ public class AccountTests
         Assert.True(await (Task<bool>)Ui.Call(form, "CheckPendingAsync", form));
         Assert.Equal([I18n.T("topup_not_paid"), I18n.T("topup_paid_notice")], Ui.TakeDialogs());
         Assert.Equal(before + 1250, (await session.Api.WalletBalanceAsync(session.Settings.Token)).BalanceCents);
+        await Ui.Call(form, "LoadAsync");
+        Assert.Equal(9, Ui.Get<Panel>(form, "_brandPanel").Controls.Count);
     });
 
     [Fact]

@@ -105,6 +105,8 @@ public class ConnectionTests
         Assert.StartsWith("HTTP/1.1 200 Connection Established", tunnel);
         Assert.EndsWith("hello", tunnel);
 
+        // Our own proxy set a second time, while still on, is not taken for the user's original.
+        SystemProxy.Enable(endpoint);
         await Ui.Call(main, "ToggleAsync");
         Assert.Equal(VpnState.Disconnected, session.Vpn.State);
         Assert.Equal(I18n.T("disconnected"), Ui.Get<Label>(main, "_status").Text);

@@ -1,3 +1,7 @@
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Authentication;
 using VaLink.Core;
 using VaLink.UI;
 
@@ -23,6 +27,13 @@ public class SignInTests
     public void SignUp_ThenSignedIn_AndSignInAgainWithCaptcha() => Ui.Run(async () =>
     {
         var session = Stub.NewSession();
+        // With nothing pinned yet, a certificate that the system does not trust for the central
+        // server (a node's, as a man in the middle would show it) is refused and not pinned.
+        var pin = typeof(CentralClient).GetMethod("PinCertificate", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        using (var tcp = new TcpClient("127.0.0.1", 9501))
+        using (var tls = new SslStream(tcp.GetStream(), false, (s, c, ch, e) => (bool)pin.Invoke(session.Api, [s, c, ch, e])!))
+            await Assert.ThrowsAsync<AuthenticationException>(() => tls.AuthenticateAsClientAsync(CentralClient.Host));
+        Assert.Equal("", session.Settings.CentralFingerprint);
         var name = "new" + Guid.NewGuid().ToString("N")[..8];
         using var signup = await FormAsync(session, name, "secret1");
         Ui.Set(signup, "_registerMode", true);
@@ -30,6 +41,7 @@ public class SignInTests
         Assert.Equal(DialogResult.OK, signup.DialogResult);
         Assert.True(session.IsLoggedIn);
         Assert.Equal(name, session.Account!.Username);
+        Assert.Equal(64, session.Settings.CentralFingerprint.Length);
 
         var again = Stub.NewSession();
         using var login = await FormAsync(again, name, "secret1");

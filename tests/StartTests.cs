@@ -27,6 +27,10 @@ public class StartTests
         Assert.NotEqual("Disconnected", Ui.Get<Label>(main, "_status").Text);
         Assert.Equal(Theme.Bg, main.BackColor);
         Assert.True(Theme.Bg.GetBrightness() < 0.2);
+        // Windows shutting down closes the program; only the user's own close just hides it.
+        var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+        typeof(Form).GetMethod("OnFormClosing", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(main, [shutdown]);
+        Assert.False(shutdown.Cancel);
         I18n.Set("en");
         Theme.SetMode("light");
     });

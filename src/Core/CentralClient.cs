@@ -10,7 +10,7 @@ namespace VaLink.Core;
 /// <summary>
 /// 官方云端接入客户端。
 /// 1) 访问官方云端账号/套餐/订单/钱包/订阅接口；
-/// 2) 不走系统证书链，改用本地保存的证书 SHA256 指纹校验（首次连接时记录）。
+/// 2) 按本地保存的证书 SHA256 指纹校验；首次连接时只记录系统证书链与主机名均校验通过的证书。
 /// </summary>
 public sealed class CentralClient
 {
@@ -40,7 +40,7 @@ public sealed class CentralClient
         _http.DefaultRequestHeaders.Add("User-Agent", "VaLink-Windows/1.0");
     }
 
-    /// <summary>按已保存的证书 SHA256 指纹校验；未配置时用首次连接的证书写入。</summary>
+    /// <summary>按已保存的证书 SHA256 指纹校验；未配置时只把系统信任且主机名相符的证书写入。</summary>
     private bool PinCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate? cert,
         System.Security.Cryptography.X509Certificates.X509Chain? chain, System.Net.Security.SslPolicyErrors errors)
     {
@@ -50,6 +50,7 @@ public sealed class CentralClient
         {
             if (string.IsNullOrEmpty(_settings.CentralFingerprint))
             {
+                if (errors != System.Net.Security.SslPolicyErrors.None) return false;
                 _settings.CentralFingerprint = fp;
                 _settings.Save();
                 return true;

@@ -75,11 +75,13 @@ public static class SystemProxy
         }
         else if (ReadBackup() is { } existing &&
                  !string.Equals(existing.ProxyServer, snap.ProxyServer, StringComparison.Ordinal) &&
-                 snap.ProxyEnable == 1)
+                 snap.ProxyEnable == 1 &&
+                 !snap.ProxyServer.Contains("127.0.0.1:", StringComparison.Ordinal))
         {
             // Backup is stale (an external tool changed the proxy while we said
             // ON). Refresh to the current state so Disable restores to reality,
-            // not to a ghost of an old config.
+            // not to a ghost of an old config. Our own loopback listener, still on
+            // from an earlier Enable, is never taken for the user's setting.
             System.IO.File.WriteAllText(BackupPath, JsonSerializer.Serialize(snap));
         }
 

@@ -60,11 +60,12 @@ public sealed class VpnController : IDisposable
         }
         Changed?.Invoke();
 
+        LocalProxy? proxy = null;
         try
         {
             await ProbeAsync(server, ct);                          // 1. probe the endpoint
 
-            var proxy = new LocalProxy(server);                    // 2. local listener
+            proxy = new LocalProxy(server);                        // 2. local listener
             // Snapshot and registry change happen after the listener exists, so a listen failure
             // never leaves the system proxy pointing at nothing.
             SystemProxy.Enable(proxy.ProxyString);
@@ -87,7 +88,8 @@ public sealed class VpnController : IDisposable
             // Host is replaced separately because messages may quote it without the port.
             if (!string.IsNullOrEmpty(server.Host)) msg = msg.Replace(server.Host, server.Display);
             LastError = msg;
-            // A listener created before a failure is not kept in _proxy on this path.
+            // A listener created before a failure is not kept in _proxy on this path: it is closed.
+            try { proxy?.Dispose(); } catch { /* listener teardown best-effort */ }
             RestoreSystemProxy();
             lock (_gate) { State = VpnState.Disconnected; }
             Changed?.Invoke();

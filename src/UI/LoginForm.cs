@@ -192,9 +192,10 @@ public sealed class LoginForm : BaseForm
             _captchaId = captcha.Id;
             if (captcha.Image is { Length: > 0 })
             {
-                using var ms = new MemoryStream(captcha.Image);
-                // The new image is set before the old one is disposed so the picture box never
-                // holds a disposed image.
+                // The stream stays open for the image, which reads from it while it lives. The new
+                // image is set before the old one is disposed so the picture box never holds a
+                // disposed image.
+                var ms = new MemoryStream(captcha.Image);
                 var img = Image.FromStream(ms);
                 var old = _captchaImage.Image;
                 _captchaImage.Image = img;

@@ -40,15 +40,17 @@ public sealed class MainForm : BaseForm
         _session.AuthChanged += OnSessionChanged;
         _planWatch.Tick += async (_, _) => await WatchPlanAsync();
         _planWatch.Start();
-        // Closing only hides the window so the app keeps running from the tray; ForceClose sets
-        // _allowClose to really exit.
+        // A user's close only hides the window so the app keeps running from the tray; ForceClose
+        // sets _allowClose to really exit, and so does Windows logging off or shutting down.
         FormClosing += (_, e) =>
         {
-            if (!_allowClose)
+            if (!_allowClose && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
                 Hide();
             }
+            // Really closing: the system proxy is restored first, as the tray's exit does.
+            else _session.Vpn.Disconnect();
         };
     }
 
@@ -175,8 +177,8 @@ public sealed class MainForm : BaseForm
             e.Graphics.FillPath(fill, path);
             var name = _session.Settings.Username;
             var initial = string.IsNullOrEmpty(name) ? "V" : name[..1].ToUpperInvariant();
-            System.Windows.Forms.TextRenderer.DrawText(e.Graphics, initial,
-                new System.Drawing.Font("Segoe UI Semibold", 12f),
+            using var font = new System.Drawing.Font("Segoe UI Semibold", 12f);
+            System.Windows.Forms.TextRenderer.DrawText(e.Graphics, initial, font,
                 new System.Drawing.Rectangle(0, 0, 38, 38), Theme.Brand,
                 System.Windows.Forms.TextFormatFlags.HorizontalCenter | System.Windows.Forms.TextFormatFlags.VerticalCenter);
         };
@@ -568,13 +570,14 @@ public sealed class MainForm : BaseForm
     {
         try
         {
-            // Account first, then subscription; a failure in either ends the sequence, and the UI
-            // is refreshed with whatever loaded.
+            // Account first, then subscription; a failure in either ends the sequence and is shown,
+            // and the UI is refreshed with whatever loaded.
             await _session.RefreshMeAsync();
             await _session.SyncSubscriptionAsync();
         }
-        catch
+        catch (Exception ex)
         {
+            ShowToast(ex.Message);
         }
         RefreshState();
     }
@@ -606,6 +609,8 @@ public sealed class MainForm : BaseForm
     private void ShowServerMenu(Control anchor)
     {
         var menu = new ContextMenuStrip { Renderer = new ThemedMenuRenderer(), ShowImageMargin = false };
+        // Each opening builds a new menu; once closed (and its click handled) it is let go.
+        menu.Closed += (_, _) => BeginInvoke(menu.Dispose);
         // The menu lists only servers that are not hidden.
         var visible = _session.Settings.VisibleServers;
         if (visible.Count == 0)
@@ -706,6 +711,7 @@ public sealed class MainForm : BaseForm
     private void ShowLanguageMenu(Control anchor)
     {
         var menu = new ContextMenuStrip { Renderer = new ThemedMenuRenderer(), ShowImageMargin = false };
+        menu.Closed += (_, _) => BeginInvoke(menu.Dispose);
         // 语言名固定用原文，谁都能在乱码里把自己的母语挑出来
         (string Name, string Value)[] options =
         {
@@ -736,6 +742,7 @@ public sealed class MainForm : BaseForm
     private void ShowThemeMenu(Control anchor)
     {
         var menu = new ContextMenuStrip { Renderer = new ThemedMenuRenderer(), ShowImageMargin = false };
+        menu.Closed += (_, _) => BeginInvoke(menu.Dispose);
         (string Name, string Value)[] options =
         {
             (I18n.T("theme_system"), "system"),

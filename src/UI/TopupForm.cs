@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using VaLink.Core;
 
@@ -88,9 +89,11 @@ public sealed class TopupForm : BaseForm
         };
         _amountInput.TextChanged += (_, _) =>
         {
-            // Zero, negative or unparsable input leaves the last amount in place; parsing follows
-            // the current culture's decimal separator.
-            if (double.TryParse(_amountInput.Text.Trim(), out double v) && v > 0)
+            // Zero, negative or unparsable input leaves the last amount in place; the current
+            // culture's decimal separator is taken, and so is the dot of the placeholder's example.
+            var text = _amountInput.Text.Trim();
+            if ((double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out double v) ||
+                 double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out v)) && v > 0)
             {
                 // Input is rounded to whole cents, e.g. 12.555 becomes 1256.
                 _selectedCents = (long)Math.Round(v * 100.0);
@@ -171,14 +174,21 @@ public sealed class TopupForm : BaseForm
             pool.Where(kv => channels == null || kv.Value.Any(ch => !channels.TryGetValue(ch, out bool on) || on))
                 .Select(kv => kv.Key)).ToArray();
         var asm = typeof(TopupForm).Assembly;
+        // Each load builds the icons afresh, so the old ones and their images go first.
+        foreach (PictureBox old in _brandPanel.Controls.Cast<PictureBox>().ToList())
+        {
+            old.Image?.Dispose();
+            old.Dispose();
+        }
         for (int i = 0; i < icons.Length; i++)
         {
             Image? img = null;
             try
             {
                 // A missing resource or an unreadable image leaves an empty PictureBox, so the
-                // grid positions stay the same.
-                using var st = asm.GetManifestResourceStream($"VaLink.Assets.pay.ic_pay_{icons[i]}.png");
+                // grid positions stay the same. The stream stays open for the image, which reads
+                // from it while it lives.
+                var st = asm.GetManifestResourceStream($"VaLink.Assets.pay.ic_pay_{icons[i]}.png");
                 if (st != null) img = Image.FromStream(st);
             }
             catch { }
@@ -239,6 +249,8 @@ public sealed class TopupForm : BaseForm
         catch { channels = new() { ["creem"] = true, ["alipay"] = true, ["wechat"] = true, ["paypal"] = true, ["usdt"] = true }; }
         // Called again after a successful payment check, so old radios and icons are removed
         // before rebuilding.
+        foreach (Control old in _channelPanel.Controls.Cast<Control>().ToList())
+            old.Dispose();
         _channelPanel.Controls.Clear();
         _radios.Clear();
         BuildBrandIcons(channels);

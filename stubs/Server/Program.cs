@@ -63,5 +63,8 @@ static X509Certificate2 Certificate(string path, string name)
         using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
         File.WriteAllBytes(path, cert.Export(X509ContentType.Pfx));
     }
-    return X509CertificateLoader.LoadPkcs12FromFile(path, null);
+    var loaded = X509CertificateLoader.LoadPkcs12FromFile(path, null);
+    // The certificate alone (DER), which run.sh has the system trust, as a real server's would be.
+    File.WriteAllBytes(Path.ChangeExtension(path, ".crt"), loaded.RawData);
+    return loaded;
 }
