@@ -45,7 +45,7 @@ public sealed class UcAuth
         using var res = await Http.SendAsync(req, ct);
         // Body is parsed before the status check so an error payload can supply the message; an
         // empty body parses as an empty object.
-        var body = jsonFromString(await res.Content.ReadAsStringAsync(ct));
+        var body = ParseJson(await res.Content.ReadAsStringAsync(ct));
 
         // A 2xx response still fails when it carries "ok": false; a missing "ok" counts as
         // success.
@@ -61,7 +61,7 @@ public sealed class UcAuth
         return session;
     }
 
-    private static JsonElement jsonFromString(string text)
+    private static JsonElement ParseJson(string text)
     {
         // Clone detaches the element from the document, which is disposed when this method
         // returns.

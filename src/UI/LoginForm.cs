@@ -10,11 +10,7 @@ public sealed class LoginForm : BaseForm
     private readonly TextBox _code;
     private readonly PictureBox _captchaImage;
     private readonly Label _captchaHint;
-    /// <summary>
-    /// Unlike the other controls this field is not readonly, though it is assigned only in the
-    /// constructor.
-    /// </summary>
-    private Label _captchaTip;
+    private readonly Label _captchaTip;
     private readonly Panel _captchaPanel;
     private readonly CheckBox _remember;
     private readonly CheckBox _autoLogin;
@@ -157,7 +153,7 @@ public sealed class LoginForm : BaseForm
             if (e.KeyCode == Keys.Escape) { DialogResult = DialogResult.Cancel; Close(); }
         };
 
-        var settings = Settings0();
+        var settings = session.Settings;
         if (settings.RememberAccount)
         {
             _user.Text = settings.Username;
@@ -174,8 +170,6 @@ public sealed class LoginForm : BaseForm
             await LoadCaptchaAsync();
         };
     }
-
-    private Settings Settings0() => _session.Settings;
 
     private async Task LoadCaptchaAsync()
     {
@@ -266,7 +260,7 @@ public sealed class LoginForm : BaseForm
         _session.Settings.AutoLogin = _autoLogin.Checked;
 
         // The UC checkbox picks another login path that ignores register mode.
-        var (ok, entry) = _uc.Checked
+        var (ok, error) = _uc.Checked
             ? await _session.UcLoginAsync(username, password, _captchaId, captcha)
             : await _session.LoginAsync(username, password, _captchaId, captcha, _registerMode);
 
@@ -282,7 +276,7 @@ public sealed class LoginForm : BaseForm
         else
         {
             _message.ForeColor = Theme.Danger;
-            _message.Text = _registerMode ? I18n.T("register_failed", entry) : I18n.T("login_failed", entry);
+            _message.Text = _registerMode ? I18n.T("register_failed", error) : I18n.T("login_failed", error);
             // A failed attempt may use up the captcha, so the code is cleared and a new image
             // fetched.
             _code.Text = "";
@@ -324,8 +318,8 @@ public sealed class LoginForm : BaseForm
             }
             _message.ForeColor = Theme.Sub;
             _message.Text = I18n.T("busy_login");
-            string uid = await uc.SessionFromCodeAsync(issuer, code);
-            var (ok, entry) = await _session.UcSessionLoginAsync(uid);
+            string ucSession = await uc.SessionFromCodeAsync(issuer, code);
+            var (ok, error) = await _session.UcSessionLoginAsync(ucSession);
             if (ok)
             {
                 DialogResult = DialogResult.OK;
@@ -334,7 +328,7 @@ public sealed class LoginForm : BaseForm
             else
             {
                 _message.ForeColor = Theme.Danger;
-                _message.Text = I18n.T("google_failed", entry);
+                _message.Text = I18n.T("google_failed", error);
             }
         }
         catch (Exception ex)

@@ -67,7 +67,7 @@ public sealed class TopupForm : BaseForm
             };
             // Each closure captures its own c and btn, so a preset sets its own amount and clears
             // the custom input before it highlights itself.
-            void pick(object? _, EventArgs __)
+            void Pick(object? _, EventArgs __)
             {
                 _selectedCents = c;
                 // Clearing the text fires TextChanged, but an empty string fails the parse, so the
@@ -77,7 +77,7 @@ public sealed class TopupForm : BaseForm
                 btn.Outlined = false;
                 btn.Invalidate();
             }
-            btn.Click += pick;
+            btn.Click += Pick;
             _presets.Add((btn, c));
             Controls.Add(btn);
         }
