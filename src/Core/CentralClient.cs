@@ -293,15 +293,15 @@ public sealed class CentralClient
     {
         var res = await SendAsync(HttpMethod.Post, "/api/v1/wallet/topup", token,
             new { amount_cents = amountCents, channel }, ct);
-        string mainAddress = "", mainAmount = "";
+        string address = "", amount = "";
         if (res.TryGetProperty("pay_params", out var pp) && pp.ValueKind == JsonValueKind.Object)
         {
-            mainAddress = Str(pp, "address");
-            mainAmount = Str(pp, "amount");
+            address = Str(pp, "address");
+            amount = Str(pp, "amount");
         }
         return new TopupResult(
             Str(res, "order_no"), Long(res, "amount_cents"), Str(res, "channel"),
-            Str(res, "pay_url"), Str(res, "qr_code"), mainAddress, mainAmount);
+            Str(res, "pay_url"), Str(res, "qr_code"), address, amount);
     }
 
     /// <summary>查询充值订单状态。status=paid 即到账。</summary>

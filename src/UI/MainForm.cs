@@ -26,13 +26,13 @@ public sealed class MainForm : BaseForm
     private Control _dot = null!;
     private bool _allowClose;
     private readonly Panel _root = new() { Dock = DockStyle.Fill };
-    private System.Drawing.Color _dotColor = Theme.Sub;
+    private Color _dotColor = Theme.Sub;
 
     public MainForm(Session session)
     {
         _session = session;
         Text = "VaLink";
-        ClientSize = new System.Drawing.Size(400, 544);
+        ClientSize = new Size(400, 544);
         Controls.Add(_root);
         _root.BackColor = Theme.Bg;
         Build();
@@ -98,21 +98,21 @@ public sealed class MainForm : BaseForm
     private void BuildHeader()
     {
         var mark = Widgets.BrandMark(26);
-        mark.Location = new System.Drawing.Point(16, 13);
+        mark.Location = new Point(16, 13);
 
         var title = Widgets.Text("VaLink", 11.5f, Theme.Text, bold: true);
-        title.Location = new System.Drawing.Point(50, 17);
+        title.Location = new Point(50, 17);
 
         // Both the close and minimize buttons just hide the window, same as the close interception
         // above.
         var close = Widgets.WindowButton("✕", (_, _) => Hide());
-        close.Location = new System.Drawing.Point(ClientSize.Width - 36, 12);
+        close.Location = new Point(ClientSize.Width - 36, 12);
         var minimize = Widgets.WindowButton("—", (_, _) => Hide());
-        minimize.Location = new System.Drawing.Point(ClientSize.Width - 68, 12);
+        minimize.Location = new Point(ClientSize.Width - 68, 12);
 
         var bar = new Panel
         {
-            Bounds = new System.Drawing.Rectangle(0, 0, ClientSize.Width, 52),
+            Bounds = new Rectangle(0, 0, ClientSize.Width, 52),
             BackColor = Theme.Bg
         };
         bar.Controls.AddRange([mark, title, minimize, close]);
@@ -124,36 +124,36 @@ public sealed class MainForm : BaseForm
 
     private void BuildStatusCard()
     {
-        var card = new Card { Bounds = new System.Drawing.Rectangle(16, 56, 368, 166) };
+        var card = new Card { Bounds = new Rectangle(16, 56, 368, 166) };
 
         _dot = new Panel
         {
-            Size = new System.Drawing.Size(12, 12),
-            Location = new System.Drawing.Point(18, 20),
+            Size = new Size(12, 12),
+            Location = new Point(18, 20),
             BackColor = Theme.Card
         };
         _dot.Paint += (_, e) =>
         {
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            using var brush = new System.Drawing.SolidBrush(_dotColor);
+            using var brush = new SolidBrush(_dotColor);
             e.Graphics.FillEllipse(brush, 1, 1, 9, 9);
         };
 
         _status = Widgets.Text("", 15f, Theme.Text, bold: true);
-        _status.Location = new System.Drawing.Point(36, 13);
+        _status.Location = new Point(36, 13);
         _statusSub = Widgets.Text("", 8.5f, Theme.Sub);
-        _statusSub.Location = new System.Drawing.Point(18, 48);
+        _statusSub.Location = new Point(18, 48);
 
         _connect = new PillButton
         {
-            Bounds = new System.Drawing.Rectangle(18, 84, 332, 46),
-            Font = new System.Drawing.Font("Segoe UI Semibold", 11f),
+            Bounds = new Rectangle(18, 84, 332, 46),
+            Font = new Font("Segoe UI Semibold", 11f),
             Radius = 12
         };
         _connect.Click += async (_, _) => await ToggleAsync();
 
         _note = Widgets.Text("", 7.5f, Theme.Sub);
-        _note.Location = new System.Drawing.Point(18, 142);
+        _note.Location = new Point(18, 142);
 
         card.Controls.AddRange([_dot, _status, _statusSub, _connect, _note]);
         _root.Controls.Add(card);
@@ -161,35 +161,35 @@ public sealed class MainForm : BaseForm
 
     private void BuildAccountCard()
     {
-        var card = new Card { Bounds = new System.Drawing.Rectangle(16, 230, 368, 84) };
+        var card = new Card { Bounds = new Rectangle(16, 230, 368, 84) };
 
         var avatar = new Panel
         {
-            Size = new System.Drawing.Size(38, 38),
-            Location = new System.Drawing.Point(16, 23),
+            Size = new Size(38, 38),
+            Location = new Point(16, 23),
             BackColor = Theme.Card
         };
         avatar.Paint += (_, e) =>
         {
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            using var path = Theme.Round(new System.Drawing.Rectangle(0, 0, 37, 37), 11);
-            using var fill = new System.Drawing.SolidBrush(Theme.BrandSoft);
+            using var path = Theme.Round(new Rectangle(0, 0, 37, 37), 11);
+            using var fill = new SolidBrush(Theme.BrandSoft);
             e.Graphics.FillPath(fill, path);
             var name = _session.Settings.Username;
             var initial = string.IsNullOrEmpty(name) ? "V" : name[..1].ToUpperInvariant();
-            using var font = new System.Drawing.Font("Segoe UI Semibold", 12f);
-            System.Windows.Forms.TextRenderer.DrawText(e.Graphics, initial, font,
-                new System.Drawing.Rectangle(0, 0, 38, 38), Theme.Brand,
-                System.Windows.Forms.TextFormatFlags.HorizontalCenter | System.Windows.Forms.TextFormatFlags.VerticalCenter);
+            using var font = new Font("Segoe UI Semibold", 12f);
+            TextRenderer.DrawText(e.Graphics, initial, font,
+                new Rectangle(0, 0, 38, 38), Theme.Brand,
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         };
 
         _accountName = Widgets.Text("", 10f, Theme.Text, bold: true);
-        _accountName.Location = new System.Drawing.Point(66, 24);
+        _accountName.Location = new Point(66, 24);
         _accountSub = Widgets.Text("", 8f, Theme.Sub);
-        _accountSub.Location = new System.Drawing.Point(66, 46);
+        _accountSub.Location = new Point(66, 46);
 
         _accountArrow = Widgets.Text("›", 14f, Theme.Sub);
-        _accountArrow.Location = new System.Drawing.Point(336, 28);
+        _accountArrow.Location = new Point(336, 28);
 
         card.Controls.AddRange([avatar, _accountName, _accountSub, _accountArrow]);
         card.Cursor = Cursors.Hand;
@@ -197,9 +197,9 @@ public sealed class MainForm : BaseForm
 
         _loginButton = new PillButton
         {
-            Bounds = new System.Drawing.Rectangle(272, 25, 76, 34),
+            Bounds = new Rectangle(272, 25, 76, 34),
             Text = I18n.T("login"),
-            Font = new System.Drawing.Font("Segoe UI Semibold", 9f),
+            Font = new Font("Segoe UI Semibold", 9f),
             Radius = 10,
             Visible = false
         };
@@ -213,15 +213,15 @@ public sealed class MainForm : BaseForm
     {
         var lineCard = new Card
         {
-            Bounds = new System.Drawing.Rectangle(16, 322, 368, 56),
+            Bounds = new Rectangle(16, 322, 368, 56),
             Cursor = Cursors.Hand
         };
         var label = Widgets.Text(I18n.T("servers"), 7.5f, Theme.Sub);
-        label.Location = new System.Drawing.Point(16, 9);
+        label.Location = new Point(16, 9);
         _serverValue = Widgets.Text("", 10f, Theme.Text, bold: true);
-        _serverValue.Location = new System.Drawing.Point(16, 27);
+        _serverValue.Location = new Point(16, 27);
         var chevron = Widgets.Text("⌄", 11f, Theme.Sub);
-        chevron.Location = new System.Drawing.Point(336, 20);
+        chevron.Location = new Point(336, 20);
         lineCard.Controls.AddRange([label, _serverValue, chevron]);
         EventHandler openList = (_, _) => ShowServerMenu(lineCard);
         lineCard.Click += openList;
@@ -235,21 +235,21 @@ public sealed class MainForm : BaseForm
 
     private void BuildUsageCard()
     {
-        var card = new Card { Bounds = new System.Drawing.Rectangle(16, 386, 368, 96) };
+        var card = new Card { Bounds = new Rectangle(16, 386, 368, 96) };
         var trafficLabel = Widgets.Text(I18n.T("traffic_used"), 7.5f, Theme.Sub);
-        trafficLabel.Location = new System.Drawing.Point(16, 12);
+        trafficLabel.Location = new Point(16, 12);
         _usage = new Label
         {
             AutoSize = false,
-            Bounds = new System.Drawing.Rectangle(150, 9, 202, 18),
-            TextAlign = System.Drawing.ContentAlignment.MiddleRight,
-            Font = new System.Drawing.Font("Segoe UI", 8.5f),
+            Bounds = new Rectangle(150, 9, 202, 18),
+            TextAlign = ContentAlignment.MiddleRight,
+            Font = new Font("Segoe UI", 8.5f),
             ForeColor = Theme.Text,
-            BackColor = System.Drawing.Color.Transparent
+            BackColor = Color.Transparent
         };
-        _usageBar = new UsageBar { Bounds = new System.Drawing.Rectangle(16, 38, 336, 26) };
+        _usageBar = new UsageBar { Bounds = new Rectangle(16, 38, 336, 26) };
         _expiry = Widgets.Text("", 8f, Theme.Sub);
-        _expiry.Location = new System.Drawing.Point(16, 70);
+        _expiry.Location = new Point(16, 70);
 
         card.Controls.AddRange([trafficLabel, _usage, _usageBar, _expiry]);
         _root.Controls.Add(card);
@@ -270,11 +270,11 @@ public sealed class MainForm : BaseForm
         {
             var btn = new PillButton
             {
-                Bounds = new System.Drawing.Rectangle(16 + i * 72, 492, 70, 34),
+                Bounds = new Rectangle(16 + i * 72, 492, 70, 34),
                 Text = items[i],
                 Outlined = true,
                 Radius = 10,
-                Font = new System.Drawing.Font("Segoe UI", 8.5f)
+                Font = new Font("Segoe UI", 8.5f)
             };
             var action = actions[i];
             btn.Click += async (_, _) => await action(btn);
@@ -323,8 +323,8 @@ public sealed class MainForm : BaseForm
 
         // 连接成功为绿色，否则品牌色
         _connect.Fill = state == VpnState.Connected ? Theme.Ok : Theme.Brand;
-        _connect.HoverFill = state == VpnState.Connected ? Widgets.Blend(Theme.Ok, System.Drawing.Color.White, 0.12)
-                                                         : Widgets.Blend(Theme.Brand, System.Drawing.Color.White, 0.12);
+        _connect.HoverFill = state == VpnState.Connected ? Widgets.Blend(Theme.Ok, Color.White, 0.12)
+                                                         : Widgets.Blend(Theme.Brand, Color.White, 0.12);
 
         _dotColor = state switch
         {
@@ -658,7 +658,7 @@ public sealed class MainForm : BaseForm
             hide.Click += (_, _) => HideActiveServer();
             menu.Items.Add(hide);
         }
-        menu.Show(anchor, new System.Drawing.Point(0, anchor.Height + 4));
+        menu.Show(anchor, new Point(0, anchor.Height + 4));
     }
 
     /// <summary>隐藏当前节点：连着就先断开，再从列表里拿掉。</summary>
@@ -699,7 +699,7 @@ public sealed class MainForm : BaseForm
         ShowToast(I18n.T("testing"));
         try
         {
-            var ms = await VaLink.Core.VpnController.ProbeAsync(server);
+            var ms = await VpnController.ProbeAsync(server);
             ShowToast(server.Display + " · " + I18n.T("ms", ms));
         }
         catch
@@ -736,7 +736,7 @@ public sealed class MainForm : BaseForm
         }
         // Negative Y opens the menu above the footer button, since the footer sits at the bottom
         // of the window.
-        menu.Show(anchor, new System.Drawing.Point(0, -menu.PreferredSize.Height - 6));
+        menu.Show(anchor, new Point(0, -menu.PreferredSize.Height - 6));
     }
 
     private void ShowThemeMenu(Control anchor)
@@ -763,7 +763,7 @@ public sealed class MainForm : BaseForm
             };
             menu.Items.Add(item);
         }
-        menu.Show(anchor, new System.Drawing.Point(0, -menu.PreferredSize.Height - 6));
+        menu.Show(anchor, new Point(0, -menu.PreferredSize.Height - 6));
     }
 
     protected override void OnResize(EventArgs e)

@@ -217,7 +217,6 @@ public sealed class TopupForm : BaseForm
         catch { /* 取不到 issuer 就用默认 */ }
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch { Hint(I18n.T("open_browser_failed", url)); }
-        await Task.CompletedTask;
     }
 
     private void Relayout()
@@ -337,7 +336,7 @@ public sealed class TopupForm : BaseForm
     }
 
     // USDT 充值：收款地址 + 应付数额，可分别复制；付款后可在对话框里校订。
-    private void ShowUsdtDialog(VaLink.Core.CentralClient.TopupResult res)
+    private void ShowUsdtDialog(CentralClient.TopupResult res)
     {
         var dlg = new UsdtInfoForm(res.Address, res.Amount,
             () => CopyText(res.Address), () => CopyText(res.Amount));
